@@ -1,0 +1,7 @@
+namespace QuareVik
+{
+    static class BuildConfig
+    {
+        public const string SiteUrl = "https://game-site.example";
+    }
+}
