@@ -44,8 +44,8 @@ namespace QuareVik
             get
             {
                 Uri site;
-                if (string.IsNullOrEmpty(BuildConfig.SiteUrl)) return null;
-                return Uri.TryCreate(BuildConfig.SiteUrl, UriKind.Absolute, out site) ? site.Host : null;
+                if (string.IsNullOrEmpty(LauncherConfig.SiteUrl)) return null;
+                return Uri.TryCreate(LauncherConfig.SiteUrl, UriKind.Absolute, out site) ? site.Host : null;
             }
         }
 
