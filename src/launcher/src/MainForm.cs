@@ -212,17 +212,18 @@ namespace QuareVik
         {
             statusLabel.Text = step.Text;
             bar.Percent = step.Percent;
-            // Log a change of step, not every percent of it.
+            // Log each message, and each step once rather than every percent of it.
             string key = step.Text.Split('…')[0];
-            if (key != lastStepKey)
+            if (key != lastStepKey || key == step.Text)
                 Log.Write(step.Text);
             lastStepKey = key;
         }
 
+        // Through the queue of the progress reports, so that none of them,
+        // posted earlier, is shown after it.
         private void Say(string text)
         {
-            lastStepKey = null;
-            ShowStep(new Step(text, 0));
+            ((IProgress<Step>)progress).Report(new Step(text, 0));
         }
     }
 }
