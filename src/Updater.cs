@@ -70,7 +70,7 @@ namespace QuareVik
             WebClient client = new WebClient();
             if (uri.Scheme == Uri.UriSchemeHttps)
             {
-                client.Headers[HttpRequestHeader.UserAgent] = "QuareVik/1.0.1";
+                client.Headers[HttpRequestHeader.UserAgent] = "QuareVik/" + LauncherConfig.LauncherVersion;
                 client.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             }
             return client;

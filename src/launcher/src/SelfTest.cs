@@ -24,7 +24,7 @@ namespace QuareVik
                 SelfUpdate.CleanUp();
                 if (!options.NoSelfUpdate && SelfUpdate.Offered(manifest))
                 {
-                    Say("launcher annoncé : " + manifest.LauncherVersion + ", celui-ci : 1.0.1");
+                    Say("launcher annoncé : " + manifest.LauncherVersion + ", celui-ci : " + LauncherConfig.LauncherVersion);
                     SelfUpdate.ReplaceAsync(manifest, options.ManifestFromArgs, new LogProgress()).GetAwaiter().GetResult();
                     Say("launcher remplacé : " + SelfUpdate.ExePath);
                 }

@@ -25,7 +25,7 @@ namespace QuareVik
             return manifest.LauncherUrl != null
                 && manifest.LauncherSha256 != null
                 && manifest.LauncherSize > 0
-                && Updater.IsNewer(manifest.LauncherVersion, "1.0.1");
+                && Updater.IsNewer(manifest.LauncherVersion, LauncherConfig.LauncherVersion);
         }
 
         public static async Task ReplaceAsync(Manifest manifest, bool allowFile, IProgress<Step> progress)
@@ -57,7 +57,7 @@ namespace QuareVik
                 Updater.TryDeleteFile(staged);
                 throw;
             }
-            Log.Write("Launcher 1.0.1 remplacé par " + manifest.LauncherVersion);
+            Log.Write("Launcher " + LauncherConfig.LauncherVersion + " remplacé par " + manifest.LauncherVersion);
         }
 
         public static void Restart(string[] args)
