@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace QuareVik
 {
