@@ -160,19 +160,17 @@ namespace QuareVik
         public static async Task DownloadVerifiedAsync(Uri uri, string path, long expectedSize, string expectedSha256,
                                                        IProgress<Step> progress)
         {
-            DownloadProgressChangedEventHandler onProgress = null;
             DeleteFile(path);
             progress.Report(new Step("Téléchargement…", 0));
 
             using (WebClient client = NewClient(uri))
             {
-                onProgress = delegate(object sender, DownloadProgressChangedEventArgs e)
+                client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
                 {
                     long size = e.TotalBytesToReceive > 0 ? e.TotalBytesToReceive : expectedSize;
                     int percent = (int)Math.Min(100, e.BytesReceived * 100 / Math.Max(1L, size));
                     progress.Report(new Step("Téléchargement… " + Megabytes(e.BytesReceived) + " sur " + Megabytes(size), percent));
                 };
-                client.DownloadProgressChanged += onProgress;
                 await client.DownloadFileTaskAsync(uri, path);
             }
 
