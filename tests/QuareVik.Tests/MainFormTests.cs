@@ -102,7 +102,7 @@ namespace QuareVik.Tests
                     Thread.Sleep(100);
                 }
                 Close();
-                Assert.True(false, "no " + action + " with " + text + " in: " + shown);
+                Assert.Fail("no " + action + " with " + text + " in: " + shown);
             }
 
             public void Click()
